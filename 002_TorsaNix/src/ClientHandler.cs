@@ -371,7 +371,17 @@ namespace TorsaNix
          rec301,
          rec302,
          rec303,
-         invalid
+         invalid,
+
+         WaitForHello,
+         ReceivedHello,
+         OkMesssageWaitForMore,
+         ResponseSerialNumber,
+         ResponseLicenceFile,
+         ResponseInsertCoin,
+         EndProtocolResponding,
+         CloseConnection,
+         ProtocolFaultCloseConnection
       }
 
       public abstract void Parser(byte bIn);
@@ -385,7 +395,7 @@ namespace TorsaNix
       /// A new parser starts in wait100, but ResetParser sets idle instead.
       /// </summary>
       protected ParserState State { get; set; } = ParserState.wait100;
-      protected JaldaTiaTools.TimeOut Timeout { get; } = new JaldaTiaTools.TimeOut();
+      protected WuLiTools.TimeOut Timeout { get; } = new WuLiTools.TimeOut();
 
       public ProtocolParser(ClientHandler licClntHnd)
       {

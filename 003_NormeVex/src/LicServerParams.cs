@@ -63,9 +63,9 @@ namespace NormeVex
 		{
 			get
 			{
-				string fileName = JaldaTiaTools.Application.ApplicationContext.ApplicationFileNameBuilder.GetFileName("LicSrv", "config");
+				string fileName = WuLiTools.Application.ApplicationContext.ApplicationFileNameBuilder.GetFileName("LicSrv", "config");
 
-				return Path.Combine(JaldaTiaTools.LannozoFolders.Instance.AllUsersLannozoAppApplicationData, fileName);
+				return Path.Combine(WuLiTools.LannozoFolders.Instance.AllUsersLannozoAppApplicationData, fileName);
 			}
 		}
 

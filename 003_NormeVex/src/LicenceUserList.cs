@@ -29,8 +29,8 @@ namespace NormeVex
 
 		internal LicenceUserList()
 		{
-			string srvLogFileName = JaldaTiaTools.Application.ApplicationContext.ApplicationFileNameBuilder.GetFileName("UserLog", "xml");
-			m_file = new FileInfo(Path.Combine(JaldaTiaTools.LannozoFolders.Instance.AllUsersLannozoAppApplicationData, srvLogFileName));
+			string srvLogFileName = WuLiTools.Application.ApplicationContext.ApplicationFileNameBuilder.GetFileName("UserLog", "xml");
+			m_file = new FileInfo(Path.Combine(WuLiTools.LannozoFolders.Instance.AllUsersLannozoAppApplicationData, srvLogFileName));
 		}
 
 		public static LicenceUserList Instance

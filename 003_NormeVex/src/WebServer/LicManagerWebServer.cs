@@ -8,7 +8,7 @@ using System.Net;
 using System.Reflection;
 using NormeVex.WebServer.Controller;
 using NormeVex.WebServer.Pages;
-using JaldaTiaTools.Application;
+using WuLiTools.Application;
 
 namespace NormeVex.WebServer
 {
@@ -36,8 +36,8 @@ namespace NormeVex.WebServer
             }
             else
             {
-                templatesPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"WebServer\Templates\");
-                HtmlRootPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"WebServer\");
+                templatesPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"WebServer/Templates/");
+                HtmlRootPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"WebServer/");
             }
 
             DotLiquid.Template.FileSystem = new DotLiquid.FileSystems.LocalFileSystem(templatesPath);

@@ -8,7 +8,6 @@ using EmbedIO.WebApi;
 using log4net;
 using NormeVex.LicenceFile;
 using WuLiTools.Application;
-using WuLiTools.DebugHelper;
 
 namespace NormeVex.WebServer.Controller
 {

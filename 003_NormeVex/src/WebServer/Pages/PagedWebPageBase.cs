@@ -4,7 +4,6 @@ using DotLiquid;
 using EmbedIO;
 using log4net;
 using WuLiTools;
-using WuLiTools.DebugHelper;
 
 namespace NormeVex.WebServer.Pages
 {
