@@ -1,0 +1,8 @@
+namespace NormeVex.LicenceFile
+{
+    public enum LicFileSource
+    {
+        LannozoKey,
+        LannozoWebLicenceServer
+    }
+}

@@ -1,0 +1,10 @@
+namespace NormeVex.LicenceFile
+{
+    public enum LicFileState
+    {
+        Unknown,
+        Ok,
+        Outdated,
+        Error
+    }
+}

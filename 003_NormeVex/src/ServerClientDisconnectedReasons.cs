@@ -1,0 +1,10 @@
+namespace NormeVex
+{
+    public enum ServerClientDisconnectedReasons
+    {
+        NotDisconnected,
+        CommunicationDiscontinuation,
+        SocketSignalsNotConnected,
+        LastRequestProtocolExceedsIdleTimeout
+    }
+}

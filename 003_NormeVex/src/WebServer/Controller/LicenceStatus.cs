@@ -1,0 +1,9 @@
+namespace NormeVex.WebServer.Controller
+{
+    public enum LicenceStatus
+    {
+        Ok,
+        Pending,
+        Error
+    }
+}
