@@ -532,6 +532,24 @@ namespace NormeVex.Resources {
             }
         }
         
+        public static string TheCommunicationHasEnded {
+            get {
+                return ResourceManager.GetString("TheCommunicationHasEnded", resourceCulture);
+            }
+        }
+        
+        public static string TheConnectionHasBeenDisconnected {
+            get {
+                return ResourceManager.GetString("TheConnectionHasBeenDisconnected", resourceCulture);
+            }
+        }
+        
+        public static string TheConnectionWasIdleForTooLong {
+            get {
+                return ResourceManager.GetString("TheConnectionWasIdleForTooLong", resourceCulture);
+            }
+        }
+        
         public static string TheLicenseHasExpired {
             get {
                 return ResourceManager.GetString("TheLicenseHasExpired", resourceCulture);
@@ -583,6 +601,12 @@ namespace NormeVex.Resources {
         public static string Update {
             get {
                 return ResourceManager.GetString("Update", resourceCulture);
+            }
+        }
+        
+        public static string UserDetails {
+            get {
+                return ResourceManager.GetString("UserDetails", resourceCulture);
             }
         }
         
