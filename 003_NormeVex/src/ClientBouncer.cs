@@ -44,10 +44,10 @@ namespace NormeVex
                 //Access Rule not found
                 return new ClientBouncerEnterResult();
             }
-            // A session counts as running only if it logged in before now and has no logout time
-            // yet; the limit is reached once that count equals MaxInstances, so a MaxInstances of
-            // zero rejects every client.
-            int runningSessions = LicenceUserList.Instance.FindAll(rule).FindAll(u => { return u.LogInTime < DateTime.Now && u.LogOutTime == DateTime.MinValue; }).Count;         
+            // A session counts as running only if it logged in before now (both in UTC, as
+            // LogInTime is) and has no logout time yet; the limit is reached once that count
+            // equals MaxInstances, so a MaxInstances of zero rejects every client.
+            int runningSessions = LicenceUserList.Instance.FindAll(rule).FindAll(u => { return u.LogInTime < DateTime.UtcNow && u.LogOutTime == DateTime.MinValue; }).Count;         
             if (runningSessions >= rule.MaxInstances)
             {
                 //too many clients running
