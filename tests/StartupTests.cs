@@ -1,3 +1,6 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
 using NormeVex;
 using Xunit;
 
@@ -19,6 +22,34 @@ namespace Security.Tests
                     Assert.StartsWith("100:WELCOME", client.ReadLine());
                 }
                 Assert.Contains("\"licenceStatus\":", TestInstance.Get(licServerParams.WebUIPort, "/api/licence/state"));
+            }
+        }
+
+        [Fact]
+        public void StartFailsAndLeavesTheServerStoppedWhenAPortIsTaken()
+        {
+            LicServerParams licServerParams = TestInstance.Use("porttaken");
+            var blocker = new TcpListener(IPAddress.Any, licServerParams.PortNr);
+            blocker.Start();
+            try
+            {
+                using (var licenceManager = new LicenceManager())
+                {
+                    var exception = Assert.Throws<Exception>(() => licenceManager.StartServer());
+                    Assert.Equal("The tcp server could not be started.", exception.InnerException.Message);
+                    Assert.False(licenceManager.IsRunning);
+
+                    blocker.Stop();
+                    blocker = new TcpListener(IPAddress.Any, licServerParams.WebUIPort);
+                    blocker.Start();
+                    exception = Assert.Throws<Exception>(() => licenceManager.StartServer());
+                    Assert.Equal("The web server could not be started.", exception.InnerException.Message);
+                    Assert.False(licenceManager.IsRunning);
+                }
+            }
+            finally
+            {
+                blocker.Stop();
             }
         }
     }

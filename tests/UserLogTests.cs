@@ -14,6 +14,7 @@ namespace Security.Tests
             LicServerParams licServerParams = TestInstance.Use("userlog");
             using (var licenceManager = new LicenceManager())
             {
+                Assert.Equal(500, LicenceUserList.Instance.MaxEntrys);
                 licenceManager.StartServer();
                 TestInstance.ConfigureSeats("userlog", "LC_FD95=5\r\n");
 
