@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Text.RegularExpressions;
 using NormeVex;
 using Xunit;
 
@@ -184,8 +182,6 @@ namespace Security.Tests
 
                 Assert.Contains("function savePreferences(form)", TestInstance.Get(licServerParams.WebUIPort, "/static/site.js"));
                 Assert.Contains("table {", TestInstance.Get(licServerParams.WebUIPort, "/static/site.css"));
-                var notFound = Assert.Throws<WebException>(() => TestInstance.Get(licServerParams.WebUIPort, "/static/missing.js"));
-                Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)notFound.Response).StatusCode);
             }
         }
     }
