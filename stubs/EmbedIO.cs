@@ -473,8 +473,8 @@ namespace EmbedIO.WebApi
     /// </summary>
     public class WebApiModule : WebModuleBase
     {
-        private readonly List<(RouteAttribute Route, MethodInfo Method, Func<WebApiController> Factory)> m_routes =
-            new List<(RouteAttribute, MethodInfo, Func<WebApiController>)>();
+        private readonly List<(HttpVerbs Verb, string Path, MethodInfo Method, Func<WebApiController> Factory)> m_routes =
+            new List<(HttpVerbs, string, MethodInfo, Func<WebApiController>)>();
 
         public WebApiModule(string baseRoute)
             : base(baseRoute)
@@ -488,7 +488,8 @@ namespace EmbedIO.WebApi
             {
                 foreach (RouteAttribute route in method.GetCustomAttributes<RouteAttribute>())
                 {
-                    m_routes.Add((route, method, () => factory()));
+                    // Kept in the form of IHttpContext.RequestedPath: "/" and the segments.
+                    m_routes.Add((route.Verb, "/" + string.Join("/", SplitPath(route.Route)), method, factory));
                 }
             }
             return this;
@@ -496,8 +497,7 @@ namespace EmbedIO.WebApi
 
         internal override async Task<bool> HandleAsync(HttpContext context)
         {
-            var entry = m_routes.FirstOrDefault(x => IsVerb(context, x.Route.Verb) &&
-                string.Join("/", SplitPath(x.Route.Route)) == string.Join("/", SplitPath(context.RequestedPath)));
+            var entry = m_routes.FirstOrDefault(x => IsVerb(context, x.Verb) && x.Path == context.RequestedPath);
             if (entry.Method == null)
             {
                 return false;

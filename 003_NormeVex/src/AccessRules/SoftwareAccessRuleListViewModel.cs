@@ -20,7 +20,7 @@ namespace NormeVex.AccessRules
 
         internal static SoftwareAccessRuleListViewModel Create()
         {
-            var rules = ClientBouncer.Instance.Rules.ToList().Select(rule => Hash.FromAnonymousObject(new
+            var rules = ClientBouncer.Instance.Rules.Select(rule => Hash.FromAnonymousObject(new
             {
                 rule.SoftwareIdentifier,
                 rule.CurrentUsedInstances,
