@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using NormeVex;
 using NormeVex.LicenceFile;
 using Xunit;
@@ -44,6 +46,26 @@ namespace Security.Tests
                     unknown.ReadLine();
                     Assert.Equal("STRANGER", stranger.Ask("200:"));
                     Assert.Equal("303:NO LICENCE LEFT", unknown.Ask("200:APP@NORULE 1.0"));
+                }
+            }
+        }
+
+        [Fact]
+        public void ClientsThatCloseAtOnceLeaveTheServerAccepting()
+        {
+            LicServerParams licServerParams = TestInstance.Use("fastclose");
+            using (var licenceManager = new LicenceManager())
+            {
+                licenceManager.StartServer();
+                for (int i = 0; i < 30; i++)
+                {
+                    new TcpClient("127.0.0.1", licServerParams.PortNr).Close();
+                }
+                Thread.Sleep(1000);
+
+                using (var client = new LineClient(licServerParams.PortNr))
+                {
+                    Assert.StartsWith("100:WELCOME", client.ReadLine());
                 }
             }
         }

@@ -297,7 +297,9 @@ namespace NormeVex
 
 						OnNewClient?.Invoke(ch, socket);
 
-						m_log.Info("Server: Client accepted, IP: " + socket.RemoteEndPoint);
+						// The socket may already be closed by its handler here, so the end point read
+						// before the start is logged.
+						m_log.Info("Server: Client accepted, IP: " + clientIPEndPoint);
 					}
 				}
 			}
