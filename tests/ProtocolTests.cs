@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using log4net;
+using log4net.Config;
 using NormeVex;
 using NormeVex.LicenceFile;
 using Xunit;
@@ -68,6 +70,36 @@ namespace Security.Tests
                     Assert.StartsWith("100:WELCOME", client.ReadLine());
                 }
             }
+        }
+
+        [Fact]
+        public void LoginsStraightAfterTheWelcomeAreAllInTheUserLog()
+        {
+            LicServerParams licServerParams = TestInstance.Use("fastlogin");
+            // Debug logging to the console, as Program sets it up with --verbose, slows the server
+            // as in a real run.
+            BasicConfigurator.Configure();
+            try
+            {
+                using (var licenceManager = new LicenceManager())
+                {
+                    licenceManager.StartServer();
+                    for (int i = 0; i < 50; i++)
+                    {
+                        using (var client = new LineClient(licServerParams.PortNr))
+                        {
+                            client.ReadLine();
+                            Assert.Equal("STRANGER", client.Ask("200:"));
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                LogManager.ResetConfiguration();
+            }
+
+            Assert.Equal(50, new LicenceUserList { FileName = LicenceUserList.Instance.FileName }.Load().Count);
         }
 
         [Fact]

@@ -776,7 +776,8 @@ namespace NormeVex
             ch.OnClientLogin += new ServerClientHandler.ClientLoginEventHandler(ClientHandler_OnClientLogin);
             ch.OnSocketClosed += new ClientHandler.SocketClosed(ClientHandler_OnSocketClosed);
 
-            Call_OnNewClient(ch.ClientEndPoint);
+            // The handler has not started yet, so its own ClientEndPoint is still null here.
+            Call_OnNewClient(ch.ClientDetails.EndPoint);
         }
 
         /// <summary>

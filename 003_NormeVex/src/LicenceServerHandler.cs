@@ -274,6 +274,10 @@ namespace NormeVex
 
 						ch.OnSocketClosed += Client_OnSocketClosed;
 
+						// Raised before the handler starts, so that the subscribers' handlers are in
+						// place before the client can speak.
+						OnNewClient?.Invoke(ch, socket);
+
 						try
 						{
 							ch.Start(socket);
@@ -294,8 +298,6 @@ namespace NormeVex
 						{
 							m_clients.Add(socket);
 						}
-
-						OnNewClient?.Invoke(ch, socket);
 
 						// The socket may already be closed by its handler here, so the end point read
 						// before the start is logged.
