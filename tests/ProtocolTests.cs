@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using log4net;
 using log4net.Config;
 using NormeVex;
@@ -100,6 +101,33 @@ namespace Security.Tests
             }
 
             Assert.Equal(50, new LicenceUserList { FileName = LicenceUserList.Instance.FileName }.Load().Count);
+        }
+
+        [Fact]
+        public async Task ParallelClientsThatLogInAndCloseAreAllRemoved()
+        {
+            LicServerParams licServerParams = TestInstance.Use("parallel");
+            using (var licenceManager = new LicenceManager())
+            {
+                licenceManager.StartServer();
+                await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() =>
+                {
+                    for (int i = 0; i < 50; i++)
+                    {
+                        using (var client = new LineClient(licServerParams.PortNr))
+                        {
+                            client.ReadLine();
+                            Assert.Equal("STRANGER", client.Ask("200:"));
+                        }
+                    }
+                })));
+
+                for (int i = 0; i < 50 && licenceManager.ClientCount > 0; i++)
+                {
+                    await Task.Delay(100);
+                }
+                Assert.Equal(0, licenceManager.ClientCount);
+            }
         }
 
         [Fact]

@@ -125,10 +125,11 @@ namespace NormeVex
 					if (ipEndPoint != null)
 					{
 						// A user is matched by endpoint among those still logged in (LogOutTime is
-						// MinValue). SingleOrDefault throws if two open sessions share an
-						// endpoint, and the outer catch then logs it without removing the socket.
+						// MinValue), under the list's lock, as other clients log in meanwhile.
+						// SingleOrDefault throws if two open sessions share an endpoint, and the
+						// outer catch then logs it without removing the socket.
 						LicenceUser clientWhichShouldBeRemovedFromList =
-												LicenceUserList.Instance.SingleOrDefault(
+												LicenceUserList.Instance.FindSingleOrDefault(
 													x => x.LogOutTime == DateTime.MinValue && x.InternalClientDetails.EndPoint.Equals(ipEndPoint));
 
 						ServerClientDetails clientInfoWhichMatchesWithRemovedSocket =
