@@ -279,6 +279,13 @@ namespace NormeVex
 						// place before the client can speak.
 						OnNewClient?.Invoke(ch, socket);
 
+						// The socket is listed before the handler starts, so that a client which
+						// closes straight after the welcome is removed by its close event.
+						lock (m_clientsLock)
+						{
+							m_clients.Add(socket);
+						}
+
 						try
 						{
 							ch.Start(socket);
@@ -286,18 +293,11 @@ namespace NormeVex
 						}
 						catch (Exception ex)
 						{
-							// A client that fails during start or welcome is closed and never
-							// added, so it does not count towards the cap.
+							// A client that fails during start or welcome is closed; its socket
+							// leaves the list through the close event or the next sweep.
 							m_log.Debug("Server: Error while accepting client", ex);
 							ch.Close();
 							continue;
-						}
-
-						// The socket is listed only after the handler has started, so the sweeps
-						// never see a half-initialised client.
-						lock (m_clientsLock)
-						{
-							m_clients.Add(socket);
 						}
 
 						// The socket may already be closed by its handler here, so the end point read
