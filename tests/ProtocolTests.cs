@@ -110,7 +110,9 @@ namespace Security.Tests
             using (var licenceManager = new LicenceManager())
             {
                 licenceManager.StartServer();
-                await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() =>
+                // Each client runs on its own thread (LongRunning), so that the blocking clients
+                // leave the thread pool to the server's reads.
+                await Task.WhenAll(Enumerable.Range(0, 16).Select(_ => Task.Factory.StartNew(() =>
                 {
                     for (int i = 0; i < 50; i++)
                     {
@@ -120,7 +122,7 @@ namespace Security.Tests
                             Assert.Equal("STRANGER", client.Ask("200:"));
                         }
                     }
-                })));
+                }, TaskCreationOptions.LongRunning)));
 
                 for (int i = 0; i < 50 && licenceManager.ClientCount > 0; i++)
                 {
