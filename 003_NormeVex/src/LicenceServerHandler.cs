@@ -293,10 +293,14 @@ namespace NormeVex
 						}
 						catch (Exception ex)
 						{
-							// A client that fails during start or welcome is closed; its socket
-							// leaves the list through the close event or the next sweep.
+							// A client that fails during start or welcome is closed and taken off
+							// the list again, so it does not count towards the cap.
 							m_log.Debug("Server: Error while accepting client", ex);
 							ch.Close();
+							lock (m_clientsLock)
+							{
+								m_clients.Remove(socket);
+							}
 							continue;
 						}
 
