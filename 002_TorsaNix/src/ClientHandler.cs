@@ -35,6 +35,7 @@ namespace TorsaNix
       private readonly byte[] m_buffer;
       private bool m_disposedValue = false;
       private DateTime? m_lastReceivedProtocolUTC = null;
+      private int m_socketClosedRaised;
       private Timer m_secondTimer;
       private StreamState m_streamState;
 
@@ -134,13 +135,19 @@ namespace TorsaNix
          }
 
          // The event is raised only if the socket was still connected, and it receives the socket
-         // after it has been closed.
+         // after it has been closed. A socket that an earlier failure left disconnected is closed
+         // without the event.
          if (m_streamState.TcpSocket.Connected)
          {
             m_streamState.TcpSocket.Shutdown(SocketShutdown.Both);
             m_streamState.NetStream.Close();
             m_streamState.TcpSocket.Close();
             RaiseOnSocketClosed(m_streamState.TcpSocket);
+         }
+         else
+         {
+            m_streamState.NetStream.Close();
+            m_streamState.TcpSocket.Close();
          }
       }
 
@@ -151,11 +158,14 @@ namespace TorsaNix
       }
 
       /// <summary>
-      /// Raises the socket closed event.
+      /// Raises the socket closed event, once: a read that fails after Close raises nothing more.
       /// </summary>
       public void RaiseOnSocketClosed(Socket socket)
       {
-         OnSocketClosed?.Invoke(this, socket, ClientEndPoint);
+         if (Interlocked.Exchange(ref m_socketClosedRaised, 1) == 0)
+         {
+            OnSocketClosed?.Invoke(this, socket, ClientEndPoint);
+         }
       }
 
       public void SendString(string message)
@@ -272,13 +282,13 @@ namespace TorsaNix
             }
             else
             {
-               Parser.ResetParser();
+               Parser?.ResetParser();
                RaiseOnSocketClosed(m_streamState.TcpSocket);
             }
          }
          catch (System.IO.IOException ioe)
          {
-            Parser.ResetParser();
+            Parser?.ResetParser();
             // With an inner ObjectDisposedException the event gets a null socket, but
             // ClientEndPoint is still passed.
             if (ioe.InnerException != null && ioe.InnerException.GetType().Equals(typeof(ObjectDisposedException)))
@@ -302,13 +312,13 @@ namespace TorsaNix
          }
          catch (ObjectDisposedException ode)
          {
-            Parser.ResetParser();
+            Parser?.ResetParser();
             m_log.Error(ode);
             RaiseOnSocketClosed(m_streamState.TcpSocket);
          }
          catch (Exception ex)
          {
-            Parser.ResetParser();
+            Parser?.ResetParser();
             m_log.Error(ex);
             RaiseOnSocketClosed(m_streamState.TcpSocket);
          }
