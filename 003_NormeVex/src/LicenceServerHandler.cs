@@ -110,11 +110,19 @@ namespace NormeVex
 				string clientSocketIP = "?";
 
 				//null-checks in order to minimize sockets instantly remove risk,
-				//rare, but sometimes Connected is still true, but Socket.RemoteEndPoint is null
+				//rare, but sometimes Connected is still true, but Socket.RemoteEndPoint throws
+				//because the peer has already reset the connection; the endpoint then stays null
 				if (client != null && client.Connected)
 				{
-					ipEndPoint = (IPEndPoint)client.RemoteEndPoint;
-					clientSocketIP = ipEndPoint.ToString();
+					try
+					{
+						ipEndPoint = (IPEndPoint)client.RemoteEndPoint;
+						clientSocketIP = ipEndPoint.ToString();
+					}
+					catch (SocketException)
+					{
+						ipEndPoint = null;
+					}
 				}
 
 				m_log.Info(string.Format("Server: Client with IP '{0}' should be removed from client list because of reason '{1}'.",
@@ -183,10 +191,18 @@ namespace NormeVex
 						for (int i = m_clients.Count - 1; i >= 0; i--)
 						{
 							Socket clientSocket = m_clients[i];
-							// This cast runs for every listed socket, even closed ones, so a
-							// socket whose RemoteEndPoint can no longer be read ends the whole
-							// idle thread through the outer catch.
-							IPEndPoint ipEndPoint = (IPEndPoint)clientSocket.RemoteEndPoint;
+							// This cast runs for every listed socket, even closed ones. A socket
+							// whose RemoteEndPoint can no longer be read is skipped and left to its
+							// close event, so the idle thread goes on.
+							IPEndPoint ipEndPoint;
+							try
+							{
+								ipEndPoint = (IPEndPoint)clientSocket.RemoteEndPoint;
+							}
+							catch (SocketException)
+							{
+								continue;
+							}
 							ServerClientDetails clientInfo = LicenceUserList.Instance.FindSingleOrDefault(x =>
 								x.LogOutTime == DateTime.MinValue && x.InternalClientDetails.EndPoint.Equals(ipEndPoint))?.InternalClientDetails;
 
@@ -204,6 +220,11 @@ namespace NormeVex
 
 								if (closeConnection)
 								{
+									// The socket is removed before it is closed, while its endpoint can
+									// still be read, so the user gets the idle reason; a socket that then
+									// fails to close is still dropped from the list.
+									RemoveClient(clientSocket, ServerClientDisconnectedReasons.LastRequestProtocolExceedsIdleTimeout);
+
 									try
 									{
 										m_log.Info("Closing connection '" + clientInfo.ClientSoftwareLabel +
@@ -216,10 +237,6 @@ namespace NormeVex
 									{
 										m_log.Error("An unexpected exception occured while closing a socket connection because of idle state.", ex);
 									}
-
-									// The socket is removed even if Close threw, so a socket that
-									// failed to close is still dropped from the list.
-									RemoveClient(clientSocket, ServerClientDisconnectedReasons.LastRequestProtocolExceedsIdleTimeout);
 								}
 							}
 						}
@@ -260,17 +277,41 @@ namespace NormeVex
 					// cap holds on this single accept thread only.
 					if (ClientCount >= 1000)
 					{
-						// RejectionMessage already ends in CRLF, so the client receives an empty
-						// line after it.
-						byte[] bytes = Encoding.ASCII.GetBytes(RejectionMessage + "\r\n");
-						socket.Send(bytes);
+						try
+						{
+							// RejectionMessage already ends in CRLF, so the client receives an empty
+							// line after it.
+							byte[] bytes = Encoding.ASCII.GetBytes(RejectionMessage + "\r\n");
+							socket.Send(bytes);
 
-						m_log.Info("Server: Client rejected, IP: " + socket.RemoteEndPoint);
-						socket.Close(1000);
+							m_log.Info("Server: Client rejected, IP: " + socket.RemoteEndPoint);
+						}
+						catch (SocketException sx)
+						{
+							// A client that has already reset its connection ends only its own
+							// rejection, not the accept loop.
+							m_log.Debug("Server: Error while rejecting client", sx);
+						}
+						finally
+						{
+							socket.Close(1000);
+						}
 					}
 					else
 					{
-						IPEndPoint clientIPEndPoint = (IPEndPoint)socket.RemoteEndPoint;
+						IPEndPoint clientIPEndPoint;
+						try
+						{
+							clientIPEndPoint = (IPEndPoint)socket.RemoteEndPoint;
+						}
+						catch (SocketException sx)
+						{
+							// A client that has already reset its connection has no end point left;
+							// it is closed and the loop goes on.
+							m_log.Debug("Server: Error while accepting client", sx);
+							socket.Close();
+							continue;
+						}
 						ServerClientHandler ch = new ServerClientHandler(m_licFileManager, clientIPEndPoint);
 
 						ch.OnSocketClosed += Client_OnSocketClosed;
