@@ -28,6 +28,7 @@ namespace NormeVex
         private readonly LicenceUserList m_userlist;
         private readonly LicManagerWebServer m_webServer;
         private readonly object m_licFileStateContainerLock = new object();
+        private readonly object m_serverLock = new object();
         private int m_cnMinutes;
         private int m_cnSeconds;
         private bool m_disposed = false;
@@ -468,19 +469,22 @@ namespace NormeVex
 
         public void StopServer()
         {
-            // This depends only on the TCP server. After a lost licence has stopped it, this call
-            // does nothing, and the web server and the timer stay active.
-            if (m_server != null)
+            // The web server, the timer and the licence check are stopped even after a lost licence
+            // has already stopped the TCP server. The lock waits for a timer tick that is starting
+            // the TCP server again, and the check is disabled before the TCP server is stopped, so
+            // the recovery path in EachSecondTimer cannot start it again afterwards.
+            lock (m_serverLock)
             {
-                // The timer is disabled before the TCP server is stopped, so the recovery path in
-                // EachSecondTimer cannot start it again afterwards.
                 m_webServer.Stop();
 
                 EnableTimer(false);
 
                 m_licCheck.Enabled = false;
 
-                StopServerOnly();
+                if (m_server != null)
+                {
+                    StopServerOnly();
+                }
             }
         }
 
@@ -681,14 +685,19 @@ namespace NormeVex
                                     .Use(cyclicLicenceCheckResult.FileState, checkKeyException)
                                     .Build(!cyclicLicenceCheckResult.IsUpdatedFromSource);
 
-                                if (!IsRunning)
+                                // Under the lock that StopServer holds, a tick whose check
+                                // StopServer has disabled meanwhile starts nothing.
+                                lock (m_serverLock)
                                 {
-                                    m_log.Info("Lannozo-Licence recovered.");
-                                    ServiceEventLog.Instance.WriteEntry("Lannozo-Licence recovered.", EventLogEntryType.Information);
-                                    // An exception from restarting is caught below and recorded as
-                                    // an Error state.
-                                    StartServerOnly();                                    
-                                }                                
+                                    if (!IsRunning && m_licCheck.Enabled)
+                                    {
+                                        m_log.Info("Lannozo-Licence recovered.");
+                                        ServiceEventLog.Instance.WriteEntry("Lannozo-Licence recovered.", EventLogEntryType.Information);
+                                        // An exception from restarting is caught below and recorded as
+                                        // an Error state.
+                                        StartServerOnly();                                    
+                                    }
+                                }
                             }
                             else
                             {
@@ -697,13 +706,16 @@ namespace NormeVex
                                     .Use(cyclicLicenceCheckResult.FileState, checkKeyException)
                                     .Build(!cyclicLicenceCheckResult.IsUpdatedFromSource);
 
-                                if (IsRunning)
+                                lock (m_serverLock)
                                 {
-                                    m_log.Info("Lannozo-Licence lost.");
-                                    ServiceEventLog.Instance.WriteEntry("Lannozo-Licence lost.", EventLogEntryType.Warning);
-                                    // Only the TCP server is stopped; the timer keeps running so a
-                                    // later check can start it again when the licence returns.
-                                    StopServerOnly();                                    
+                                    if (IsRunning)
+                                    {
+                                        m_log.Info("Lannozo-Licence lost.");
+                                        ServiceEventLog.Instance.WriteEntry("Lannozo-Licence lost.", EventLogEntryType.Warning);
+                                        // Only the TCP server is stopped; the timer keeps running so a
+                                        // later check can start it again when the licence returns.
+                                        StopServerOnly();                                    
+                                    }
                                 }
                             }
                         }
