@@ -87,8 +87,10 @@ namespace NormeVex
 			lock (m_mutexThis)
 			{
 				// This is a shallow copy: it shares the file reference and timestamp, and the
-				// clone's items refer to the same LicenceUser objects.
-				return MemberwiseClone();
+				// clone's items refer to the same LicenceUser objects, but in a list of its own.
+				LicenceUserList clone = new LicenceUserList() { m_file = m_file, m_instanceStateTimestampUtc = m_instanceStateTimestampUtc, m_maxEntrys = m_maxEntrys };
+				clone.AddRange(this);
+				return clone;
 			}
 		}
 

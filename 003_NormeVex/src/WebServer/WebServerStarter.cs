@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 namespace NormeVex.WebServer
 {
     /// <summary>
-    /// Blocks the caller until an EmbedIO server reaches Listening, stops while loading, or faults
-    /// in RunAsync.
+    /// Blocks the caller until an EmbedIO server reaches Listening, or stops while loading and its
+    /// RunAsync ends, with or without a fault.
     /// </summary>
     internal class WebServerStarter : IDisposable
     {
@@ -40,17 +40,17 @@ namespace NormeVex.WebServer
             if(WebServer.State != WebServerState.Created)
                 throw new InvalidOperationException("Invalid web server state for starting.");
 
-            // RunAsync is not awaited. The continuation runs only on fault, stores the exception
-            // and then releases the error wait.
+            // RunAsync is not awaited. The continuation runs when the run ends, stores its
+            // exception (null without a fault) and then releases the error wait.
             WebServer.RunAsync(CancellationToken.None).ContinueWith(task =>
             {
                 HandleStartupException(task.Exception);
                 m_errorMutex.Set();
-            }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
+            }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
 
-            // Both events must be signalled before returning. The error event is set by a fault or
-            // by reaching Listening. The result event is set by Listening or by Loading to
-            // Stopped.
+            // Both events must be signalled before returning. The error event is set by the end of
+            // the run or by reaching Listening. The result event is set by Listening or by Loading
+            // to Stopped.
             m_errorMutex.WaitOne();
 
             m_resultMutex.WaitOne();

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 using DotLiquid;
 using EmbedIO;
@@ -26,12 +27,18 @@ namespace NormeVex.WebServer.Pages
 
       #region Properties
 
+      private readonly ThreadLocal<int> m_pageNum = new ThreadLocal<int>(() => 1);
+
       public Func<LicServerParams> LicServerParamsAccessor { get; }
 
       protected int ItemsPerPage
          => LicServerParamsAccessor.Invoke().WebUiItemsPerPage;
 
-      protected int PageNum { get; set; } = 1;
+      /// <summary>
+      /// One per thread, as one page object serves concurrent requests; a request sets and reads
+      /// it on its own thread before its first await.
+      /// </summary>
+      protected int PageNum { get => m_pageNum.Value; set => m_pageNum.Value = value; }
 
       #endregion Properties
 

@@ -80,13 +80,13 @@ namespace NormeVex.WebServer.Pages
          using TextWriter writer =
             context.OpenResponseText(null, false, true);
 
-         // GetContent runs before parsing, so a subclass's returned markup is itself parsed as
-         // Liquid together with the includes.
+         // The subclass's content is already rendered, so it goes in as a variable and is not
+         // parsed as Liquid again.
          var template =
             Template.Parse(
                new StringBuilder()
                   .Append(@"{% include 'Header' %}")
-                  .Append(GetContent(context))
+                  .Append(@"{{ Content }}")
                   .Append(@"{% include 'Footer' %}").ToString());
 
          // DebugMode and TitleString are the variables the shared header and footer templates can
@@ -96,6 +96,7 @@ namespace NormeVex.WebServer.Pages
             {
                DebugMode = ApplicationContext.ApplicationLaunchArgs.Verbose,
                TitleString = Title,
+               Content = GetContent(context),
             }));
 
          await
