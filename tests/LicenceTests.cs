@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using NormeVex;
 using NormeVex.LicenceFile;
 using Xunit;
@@ -82,7 +84,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ForcedMinuteCheckThatFailsStopsTheTcpServerAndLeavesTheWebConsoleUp()
+        public void ForcedMinuteCheckThatFailsStopsTheTcpServerAndLeavesTheWebConsoleUpUntilTheServiceStops()
         {
             LicServerParams licServerParams = TestInstance.Use("minutecheck");
             Func<int> lostEntries = () => Directory.Exists(EventLogFolder)
@@ -103,6 +105,13 @@ namespace Security.Tests
                 Assert.Equal(LicFileState.Error, licenceManager.CurrentLicFileState.State);
                 Assert.Equal(lostEntriesBefore + 1, lostEntries());
                 Assert.Contains("\"licenceFileState\":\"Error\"", TestInstance.Get(licServerParams.WebUIPort, "/api/licence/state"));
+
+                // Stopping the service then stops the web console and the minute check too.
+                licenceManager.StopServer();
+                Assert.Throws<WebException>(() => TestInstance.Get(licServerParams.WebUIPort, "/api/licence/state"));
+                licenceManager.ForceLicenceUpdate();
+                Thread.Sleep(3000);
+                Assert.True(licenceManager.IsForceLicenceUpdateFileExists());
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -63,12 +64,31 @@ namespace Security.Tests
                 for (int i = 0; i < 30; i++)
                 {
                     new TcpClient("127.0.0.1", licServerParams.PortNr).Close();
+                    ResetAtOnce(licServerParams.PortNr);
                 }
                 Thread.Sleep(1000);
 
                 using (var client = new LineClient(licServerParams.PortNr))
                 {
                     Assert.StartsWith("100:WELCOME", client.ReadLine());
+                }
+
+                // Clients that closed or reset at once no longer count. At the cap of 1000 clients,
+                // clients that reset before their rejection leave the next one rejected too.
+                Assert.True(TestInstance.WaitUntil(() => licenceManager.ClientCount == 0));
+                var seated = Enumerable.Range(0, 1000).Select(_ => new TcpClient("127.0.0.1", licServerParams.PortNr)).ToList();
+                try
+                {
+                    Assert.True(TestInstance.WaitUntil(() => licenceManager.ClientCount == 1000, 30));
+                    Parallel.For(0, 200, new ParallelOptions { MaxDegreeOfParallelism = 4 }, _ => ResetAtOnce(licServerParams.PortNr));
+                    using (var rejected = new LineClient(licServerParams.PortNr))
+                    {
+                        Assert.StartsWith("303:NO LICENCE LEFT NormeVex", rejected.ReadLine());
+                    }
+                }
+                finally
+                {
+                    seated.ForEach(client => client.Close());
                 }
             }
         }
@@ -129,6 +149,30 @@ namespace Security.Tests
                     await Task.Delay(100);
                 }
                 Assert.Equal(0, licenceManager.ClientCount);
+            }
+        }
+
+        [Fact]
+        public void HandlerWithoutAParserReportsThePeerClosing()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (var closed = new ManualResetEventSlim())
+                using (var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+                {
+                    var handler = new HandlerWithoutParser();
+                    handler.OnSocketClosed += (clientHandler, socket, endPoint) => closed.Set();
+                    handler.Start(listener.AcceptSocket());
+
+                    client.Close();
+                    Assert.True(closed.Wait(5000));
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 
@@ -195,6 +239,21 @@ namespace Security.Tests
                         Assert.StartsWith("101:HELLO", third.Ask("200:C@FD95 1.0"));
                     }
                 }
+            }
+        }
+
+        private sealed class HandlerWithoutParser : TorsaNix.ClientHandler
+        {
+        }
+
+        /// <summary>
+        /// A client that resets its connection as soon as it is made.
+        /// </summary>
+        private static void ResetAtOnce(int port)
+        {
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { LingerState = new LingerOption(true, 0) })
+            {
+                socket.Connect(IPAddress.Loopback, port);
             }
         }
     }

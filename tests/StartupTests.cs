@@ -1,7 +1,10 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
+using EmbedIO;
 using NormeVex;
+using NormeVex.WebServer;
 using Xunit;
 
 namespace Security.Tests
@@ -26,7 +29,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void StartFailsAndLeavesTheServerStoppedWhenAPortIsTaken()
+        public async Task StartFailsAndLeavesTheServerStoppedWhenAPortIsTaken()
         {
             LicServerParams licServerParams = TestInstance.Use("porttaken");
             var blocker = new TcpListener(IPAddress.Any, licServerParams.PortNr);
@@ -45,6 +48,24 @@ namespace Security.Tests
                     exception = Assert.Throws<Exception>(() => licenceManager.StartServer());
                     Assert.Equal("The web server could not be started.", exception.InnerException.Message);
                     Assert.False(licenceManager.IsRunning);
+                }
+
+                // A web server stopped while it loads ends its start with false once its run ends.
+                var webServer = new EmbedIO.WebServer(options => options.WithUrlPrefix($"http://*:{TestInstance.FreePort()}/"));
+                webServer.StateChanged += (sender, e) =>
+                {
+                    if (e.NewState == WebServerState.Loading)
+                    {
+                        webServer.Dispose();
+                    }
+                };
+                using (var starter = new WebServerStarter(webServer))
+                {
+                    Task<bool> start = Task.Run(() => starter.Start());
+                    TestInstance.WaitUntil(() => webServer.State == WebServerState.Listening, 5);
+                    webServer.Dispose();
+                    Assert.Same(start, await Task.WhenAny(start, Task.Delay(5000)));
+                    Assert.False(await start);
                 }
             }
             finally

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using NormeVex;
+using TorsaNix;
 using Xunit;
 
 namespace Security.Tests
@@ -30,6 +31,7 @@ namespace Security.Tests
 
                     string index = TestInstance.Get(licServerParams.WebUIPort, "/");
                     Assert.Contains("<title>Lizenzmanager</title>", index);
+                    Assert.Equal(new[] { "FIRST@FD95 1.0", "SECOND@FDXP 1.0" }, LicenceUserList.Instance.Select(user => user.Name));
                     foreach (string row in new[] { "Software</th><td>NormeVex", "Version</th><td>1.0.0", "Instanzname</th><td>index", "Seriennummer</th><td></td>",
                         "Portnummer</th><td>" + licServerParams.PortNr, "Lizenzquelle</th><td>LannozoKey", "Lizenzlaufzeit</th><td>abgelaufen",
                         "Dienstlaufzeit</th><td>00 Tage 00 Stunden", "Aktive Sitzungen</th><td>2</td>" })
@@ -56,7 +58,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ClientDetailsShowTheDisconnectReasonInWords()
+        public void ClientDetailsShowTheNameAsSentAndTheDisconnectReasonInWords()
         {
             LicServerParams licServerParams = TestInstance.Use("details");
             using (var licenceManager = new LicenceManager())
@@ -74,6 +76,21 @@ namespace Security.Tests
                 Assert.Contains("<td>STRANGER</td>", details);
                 Assert.Contains("<td>Die Kommunikation wurde beendet.</td>", details);
                 Assert.Contains("<p>nicht verfügbar</p>", TestInstance.Get(licServerParams.WebUIPort, "/client/details/" + Guid.NewGuid()));
+
+                // The idle sweep closes a client whose last protocol is older than 16 minutes.
+                TestInstance.ConfigureSeats("details", "LC_FD95=-1\r\n");
+                using (var idle = new LineClient(licServerParams.PortNr))
+                {
+                    idle.ReadLine();
+                    idle.Ask("200:{{ 7 | plus: 1 }}@FD95 1.0");
+                    LicenceUser user = LicenceUserList.Instance.Single(entry => entry.LogOutTime == DateTime.MinValue);
+                    user.InternalClientDetails.LastProtocol = new ServerProtocolDetails(ProtocolParser.ParserState.ReceivedHello, DateTime.UtcNow.AddMinutes(-17), new byte[0]);
+                    Assert.True(TestInstance.WaitUntil(() => user.LogOutTime != DateTime.MinValue, 15));
+
+                    details = TestInstance.Get(licServerParams.WebUIPort, "/client/details/" + user.InternalClientDetails.Id);
+                    Assert.Contains("<td>{{ 7 | plus: 1 }}@FD95 1.0</td>", details);
+                    Assert.Contains("<td>Die Verbindung war zu lange inaktiv.</td>", details);
+                }
             }
         }
 
