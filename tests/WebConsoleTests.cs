@@ -77,7 +77,8 @@ namespace Security.Tests
                 Assert.Contains("<td>Die Kommunikation wurde beendet.</td>", details);
                 Assert.Contains("<p>nicht verfügbar</p>", TestInstance.Get(licServerParams.WebUIPort, "/client/details/" + Guid.NewGuid()));
 
-                // The idle sweep closes a client whose last protocol is older than 16 minutes.
+                // A name with Liquid markup is shown as sent, and the idle sweep closes a client whose
+                // last protocol is older than 16 minutes.
                 TestInstance.ConfigureSeats("details", "LC_FD95=-1\r\n");
                 using (var idle = new LineClient(licServerParams.PortNr))
                 {
