@@ -110,19 +110,11 @@ namespace NormeVex
 				string clientSocketIP = "?";
 
 				//null-checks in order to minimize sockets instantly remove risk,
-				//rare, but sometimes Connected is still true, but Socket.RemoteEndPoint throws
-				//because the peer has already reset the connection; the endpoint then stays null
+				//rare, but sometimes Connected is still true, but the endpoint can no longer be read
 				if (client != null && client.Connected)
 				{
-					try
-					{
-						ipEndPoint = (IPEndPoint)client.RemoteEndPoint;
-						clientSocketIP = ipEndPoint.ToString();
-					}
-					catch (SocketException)
-					{
-						ipEndPoint = null;
-					}
+					ipEndPoint = GetRemoteEndPoint(client);
+					clientSocketIP = ipEndPoint?.ToString() ?? clientSocketIP;
 				}
 
 				m_log.Info(string.Format("Server: Client with IP '{0}' should be removed from client list because of reason '{1}'.",
@@ -191,18 +183,10 @@ namespace NormeVex
 						for (int i = m_clients.Count - 1; i >= 0; i--)
 						{
 							Socket clientSocket = m_clients[i];
-							// This cast runs for every listed socket, even closed ones. A socket
-							// whose RemoteEndPoint can no longer be read is skipped and left to its
-							// close event, so the idle thread goes on.
-							IPEndPoint ipEndPoint;
-							try
-							{
-								ipEndPoint = (IPEndPoint)clientSocket.RemoteEndPoint;
-							}
-							catch (SocketException)
-							{
-								continue;
-							}
+							// This runs for every listed socket, even closed ones. A socket whose
+							// endpoint can no longer be read matches no user and is left to its
+							// close event.
+							IPEndPoint ipEndPoint = GetRemoteEndPoint(clientSocket);
 							ServerClientDetails clientInfo = LicenceUserList.Instance.FindSingleOrDefault(x =>
 								x.LogOutTime == DateTime.MinValue && x.InternalClientDetails.EndPoint.Equals(ipEndPoint))?.InternalClientDetails;
 
@@ -299,16 +283,12 @@ namespace NormeVex
 					}
 					else
 					{
-						IPEndPoint clientIPEndPoint;
-						try
-						{
-							clientIPEndPoint = (IPEndPoint)socket.RemoteEndPoint;
-						}
-						catch (SocketException sx)
+						IPEndPoint clientIPEndPoint = GetRemoteEndPoint(socket);
+						if (clientIPEndPoint == null)
 						{
 							// A client that has already reset its connection has no end point left;
 							// it is closed and the loop goes on.
-							m_log.Debug("Server: Error while accepting client", sx);
+							m_log.Debug("Server: Client reset its connection before it was accepted.");
 							socket.Close();
 							continue;
 						}
@@ -472,6 +452,22 @@ namespace NormeVex
 			lock (m_clientsLock)
 			{
 				m_clients.Clear();
+			}
+		}
+
+		/// <summary>
+		/// The socket's remote endpoint, or null once the peer has reset the connection: Connected
+		/// may still be true then, but RemoteEndPoint throws.
+		/// </summary>
+		private static IPEndPoint GetRemoteEndPoint(Socket socket)
+		{
+			try
+			{
+				return (IPEndPoint)socket.RemoteEndPoint;
+			}
+			catch (SocketException)
+			{
+				return null;
 			}
 		}
 
