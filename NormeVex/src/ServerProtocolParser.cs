@@ -121,7 +121,7 @@ namespace NormeVex
                 {
                     // Only send timeout protocol if client is still connected to prevent exceptions
                     if (Client.Connected)
-                        Client.SendString("302:TIMEOUT " + DateTime.UtcNow.ToString());
+                        Client.SendString(SRV_302_TIMEOUT + " " + DateTime.UtcNow.ToString());
                 }
                 catch (System.IO.IOException)
                 { }
@@ -182,7 +182,7 @@ namespace NormeVex
                 if (0 < command.Length)
                 {
                     // 299:OK CLOSING CONNECTION
-                    if ("299:OK CLOSING CONNECTION".Equals(command))
+                    if (CLT_299_OK_CLOSING_CONNECTION.Equals(command))
                     {
                         Client.Close();
                         returnProtocol = string.Empty;
@@ -195,24 +195,24 @@ namespace NormeVex
                     switch (State)
                     {
                         case ParserState.WaitForHello:
-                            acceptString = "200:";
+                            acceptString = CLT_200_APPNAME;
                             newState = ParserState.ReceivedHello;
                             tx = string.Empty;
                             break;
                         case ParserState.ReceivedHello:
-                            acceptString = "201:REQUEST LICENCE";
+                            acceptString = CLT_201_REQ_LIC;
                             newState = ParserState.ResponseSerialNumber;
-                            tx = "102:SERNR=";
+                            tx = SRV_102_SERNR;
                             break;
                         case ParserState.ResponseSerialNumber:
-                            acceptString = "202:SERNR OK";
+                            acceptString = CLT_202_SERNR_OK;
                             newState = ParserState.ResponseLicenceFile;
-                            tx = "103:DATA=";
+                            tx = SRV_103_DATA;
                             break;
                         case ParserState.ResponseLicenceFile:
-                            acceptString = "203:DATA OK";
+                            acceptString = CLT_203_DATA_OK;
                             newState = ParserState.ResponseInsertCoin;
-                            tx = "104:OK";
+                            tx = SRV_104_OK;
                             break;
                         case ParserState.ResponseInsertCoin:
                             // No answer is expected in this state; an empty acceptString takes the
@@ -222,9 +222,9 @@ namespace NormeVex
                             tx = string.Empty;
                             break;
                         case ParserState.EndProtocolResponding:
-                            acceptString = "205:INSERT COIN";
+                            acceptString = CLT_205_INSERT_COIN;
                             newState = ParserState.CloseConnection;
-                            tx = "104:OK";
+                            tx = SRV_104_OK;
                             break;
                         default:
                             {
@@ -242,14 +242,14 @@ namespace NormeVex
                                 StringBuilder stb = new StringBuilder();
                                 // A bare "200:" with no name is admitted as "STRANGER" without
                                 // going through ClientBouncer.
-                                if ("200:".Length < command.Length)
+                                if (CLT_200_APPNAME.Length < command.Length)
                                 {
                                     // ClientBouncer decides if a seat is free for this name.
-                                    ClientBouncerEnterResult ck = ClientBouncer.TryEnter(command.Substring("200:".Length));
+                                    ClientBouncerEnterResult ck = ClientBouncer.TryEnter(command.Substring(CLT_200_APPNAME.Length));
                                     if (ck.Succuess == true)
                                     {
-                                        string clientName = command.Substring("200:".Length);
-                                        stb.Append("101:HELLO ");
+                                        string clientName = command.Substring(CLT_200_APPNAME.Length);
+                                        stb.Append(SRV_101_HELLO);
                                         stb.Append(clientName);
                                         ServerClientHandler tcpSrvClnt = (ServerClientHandler)Client;
                                         tcpSrvClnt.ClientDetails.ClientSoftwareLabel = clientName;
@@ -257,7 +257,7 @@ namespace NormeVex
                                     }
                                     else
                                     {
-                                        stb.Append("303:NO LICENCE LEFT");
+                                        stb.Append(SRV_303_NO_LICENCE);
                                         // Refused clients stay in WaitForHello, so they can greet
                                         // again; State is still moved to newState below, though.
                                         retValue = ParserState.WaitForHello;
@@ -282,17 +282,17 @@ namespace NormeVex
                             // Error message
                             retValue = ParserState.ProtocolFaultCloseConnection;
                             // An unexpected answer leaves State unchanged and reports a fault.
-                            tx = "301:ERROR";
+                            tx = SRV_301_ERROR;
                         }
                     }
                     else
                     {
-                        tx = "104:OK";
+                        tx = SRV_104_OK;
                         // In CloseConnection only "205:INSERT COIN" keeps that state; anything
                         // else still gets "104:OK".
                         if (State == ParserState.CloseConnection)
                         {
-                            if (v.StartsWith("205:INSERT COIN"))
+                            if (v.StartsWith(CLT_205_INSERT_COIN))
                             {
                                 newState = ParserState.CloseConnection;
                                 State = retValue = ParserState.CloseConnection;
@@ -301,7 +301,7 @@ namespace NormeVex
                         else
                         {
                             retValue = ParserState.OkMesssageWaitForMore;
-                            tx = "104:OK";
+                            tx = SRV_104_OK;
                         }
                     }
                 }
@@ -309,7 +309,7 @@ namespace NormeVex
                 {
                     // Empty lines are acknowledged with "104:OK" and do not move the state.
                     retValue = ParserState.OkMesssageWaitForMore;
-                    tx = "104:OK";
+                    tx = SRV_104_OK;
                 }
             }
 
