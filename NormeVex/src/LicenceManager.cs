@@ -203,7 +203,7 @@ namespace NormeVex
                 {
                     // Valid ports are 1 to 32767 (short.MaxValue), so ports above 32767 are
                     // rejected.
-                    if (value <= 0 || 32767 < value)
+                    if (value <= 0 || short.MaxValue < value)
                     {
                         throw new ArgumentOutOfRangeException("Die Portnummer muss zwischen 1 und " + short.MaxValue + " liegen.");
                     }
@@ -521,7 +521,7 @@ namespace NormeVex
         private static string GetAssemblyNameAndVersion()
         {
             Assembly thisExe = Assembly.GetExecutingAssembly();
-            return ((AssemblyTitleAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute))).Title + " V" + thisExe.GetName().Version;
+            return ((AssemblyTitleAttribute)Attribute.GetCustomAttribute(thisExe, typeof(AssemblyTitleAttribute))).Title + " V" + thisExe.GetName().Version;
         }
 
         private static LicServerParams InitializeDefaultParams()
@@ -771,9 +771,9 @@ namespace NormeVex
                 }
                 else
                 {
-                    // -1 equals Timeout.Infinite and disarms the timer. Failures, for example
-                    // after disposal, are only logged.
-                    m_timer.Change(-1, -1);
+                    // Timeout.Infinite disarms the timer. Failures, for example after disposal,
+                    // are only logged.
+                    m_timer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
             }
             catch (Exception ex)
@@ -810,9 +810,9 @@ namespace NormeVex
 
             m_server.OnNewClient += new LicenceServerHandler.NewClient(Server_OnNewClient);
 
-            m_server.WelcomeMessage = "100:WELCOME " + GetAssemblyNameAndVersion();
+            m_server.WelcomeMessage = ProtocolParser.SRV_100_WELCOME + " " + GetAssemblyNameAndVersion();
                 
-            m_server.RejectionMessage = "303:NO LICENCE LEFT " + GetAssemblyNameAndVersion();
+            m_server.RejectionMessage = ProtocolParser.SRV_303_NO_LICENCE + " " + GetAssemblyNameAndVersion();
 
             // Sessions are marked as logged out before listening, since no connection survives a
             // restart of the listener.
