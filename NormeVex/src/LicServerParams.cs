@@ -32,7 +32,7 @@ namespace NormeVex
 		/// </summary>
 		public LicServerParams()
 		{
-			PortNr = 4103;
+			PortNr = LicenceManager.DEFAULT_PORT_NR;
 			SerialNumber = string.Empty;
 			LicenceSource = LicFileSource.LannozoKey;
 			LicenceKey = string.Empty;

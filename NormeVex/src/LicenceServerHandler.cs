@@ -44,12 +44,10 @@ namespace NormeVex
 		{
 			get
 			{
-				int count = 0;
 				lock (m_clientsLock)
 				{
-					count = m_clients.Count;
+					return m_clients.Count;
 				}
-				return count;
 			}
 		}
 
@@ -259,7 +257,7 @@ namespace NormeVex
 
 					// The count is read outside the lock and the add happens later, so the 1000
 					// cap holds on this single accept thread only.
-					if (ClientCount >= 1000)
+					if (ClientCount >= ClientBouncer.MAX_TCP_CONNECTIONS)
 					{
 						try
 						{

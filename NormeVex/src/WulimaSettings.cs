@@ -20,7 +20,7 @@ namespace NormeVex
             SerialNumber = string.Empty;
             LicenceSource = LicFileSource.LannozoKey;
             // Default TCP port for client connections.
-            PortNr = 4103;
+            PortNr = LicenceManager.DEFAULT_PORT_NR;
         }
     }
 }
