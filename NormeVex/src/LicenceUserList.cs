@@ -287,10 +287,10 @@ namespace NormeVex
 
 				if (Count > maxEntrys)
 				{
-					LicenceUserLogOutSort cfg = new LicenceUserLogOutSort();
+					LicenceUserLogOutSort logOutSort = new LicenceUserLogOutSort();
 					// After the sort, open sessions come first, then closed ones from newest to
 					// oldest, so the tail holds the oldest closed entries.
-					Sort(cfg);
+					Sort(logOutSort);
 
 					// Trims from the end while entries are closed and the index is at or above the
 					// limit. Example: 12 entries with a limit of 10 removes indices 11 and 10 if
@@ -343,8 +343,6 @@ namespace NormeVex
 				// 2024-01-05_093000_UserLog_xml.bak.
 				DateTime dt = DateTime.Now;
 
-				string fileName = Path.GetFileNameWithoutExtension(file.FullName);
-
 				strBuild.Append(dt.ToString("yyyy-MM-dd_HHmmss"));
 				strBuild.Append('_');
 				strBuild.Append(Path.GetFileNameWithoutExtension(file.FullName));
@@ -352,7 +350,7 @@ namespace NormeVex
 				strBuild.Append(Path.GetExtension(file.FullName).Replace(".", string.Empty));
 				strBuild.Append(".bak");
 
-				destInfo = string.Concat(Path.Combine(Path.GetDirectoryName(file.FullName), strBuild.ToString()));
+				destInfo = Path.Combine(Path.GetDirectoryName(file.FullName), strBuild.ToString());
 				lock (m_mutexThis)
 				{
 					File.Move(file.FullName, destInfo);

@@ -24,13 +24,13 @@ namespace NormeVex.WebServer.Pages
 
         protected override string GetContent(IHttpContext context)
         {
-            var licFileManger = LicFileManagerAccessor.Invoke();
+            var licFileManager = LicFileManagerAccessor.Invoke();
 
             var stb = new StringBuilder().Append("{% include 'Debug' %}");
 
             // The three flags are passed under their property names, which the 'Debug' include
             // must use.
-            string htmlContent = DotLiquid.Template.Parse(stb.ToString()).Render(DotLiquid.Hash.FromAnonymousObject(new { ThrowsCheckLicenceException = licFileManger.ThrowsCheckLicenceException, ThrowsLannozoWebLicenceManagerLannozoLicenceServiceGeneralException = licFileManger.ThrowsLannozoWebLicenceManagerLannozoLicenceServiceGeneralException, ThrowsLannozoWebLicenceManagerLannozoLicenceServiceLicenceExpiredException = licFileManger.ThrowsLannozoWebLicenceManagerLannozoLicenceServiceLicenceExpiredException}));
+            string htmlContent = DotLiquid.Template.Parse(stb.ToString()).Render(DotLiquid.Hash.FromAnonymousObject(new { ThrowsCheckLicenceException = licFileManager.ThrowsCheckLicenceException, ThrowsLannozoWebLicenceManagerLannozoLicenceServiceGeneralException = licFileManager.ThrowsLannozoWebLicenceManagerLannozoLicenceServiceGeneralException, ThrowsLannozoWebLicenceManagerLannozoLicenceServiceLicenceExpiredException = licFileManager.ThrowsLannozoWebLicenceManagerLannozoLicenceServiceLicenceExpiredException}));
             return htmlContent;
         }
     }
